@@ -134,11 +134,12 @@ namespace V13Exporter
             }
             else if (elementToExplore is DeviceUserFolderAggregation)
             {
-                // Folder contents are walked through dynamic access, so each user folder's Devices
-                // collection is explored recursively to any depth.
+                // Folder contents are walked through dynamic access: each user folder's Devices
+                // and Folders are explored recursively, to any depth.
                 foreach (dynamic DeviceFolder in (DeviceUserFolderAggregation)elementToExplore)
                 {
                     retrieveAllDevices(ref plcs, DeviceFolder.Devices);
+                    retrieveAllDevices(ref plcs, DeviceFolder.Folders);
                 }
             }
         }
@@ -217,9 +218,7 @@ namespace V13Exporter
             }
             else
             {
-                // Subfolders and the system folder are listed only when the folder has at least
-                // one subfolder; the system folder is added without the duplicate-name guard used
-                // for subfolders.
+                // The system folder is added without the duplicate-name guard used for subfolders.
                 if (DramevioLib.Introspection.PropertyAvailable(d, "Folders") && d.Folders.Count > 0)
                 {
                     foreach (var folder in d.Folders)
@@ -235,10 +234,10 @@ namespace V13Exporter
                             GenericUnits.Utils.OutputFormatter.OutputException(ex);
                         }
                     }
-                    if (DramevioLib.Introspection.PropertyAvailable(d, "SystemFolder"))
-                    {
-                        folders.Add(d.SystemFolder.Name, d.SystemFolder);
-                    }
+                }
+                if (DramevioLib.Introspection.PropertyAvailable(d, "SystemFolder"))
+                {
+                    folders.Add(d.SystemFolder.Name, d.SystemFolder);
                 }
             }
             return folders;
@@ -404,10 +403,10 @@ namespace V13Exporter
                     POULangage = UnitLanguage.ZAP13;
                     POUXMLFile = GetUniqFilePath(Path.GetFileNameWithoutExtension(ProjectSourcePath) + ".zap13");
                     POUProtected = false;
-                    // Moving the archive consumes the temp file, so a second export of the ZAP13
-                    // folder finds nothing at Zap13Location unless it is rebuilt; Zap13Location
-                    // itself is not reset here.
+                    // Moving the archive consumes the temp file, so Zap13Location is reset and a
+                    // second ZAP13 folder is not exported.
                     File.Move(Zap13Location, POUXMLFile);
+                    Zap13Location = null;
                     POUXMLFile = Path.GetFileName(POUXMLFile);
                     return true;
                 }
@@ -422,16 +421,14 @@ namespace V13Exporter
                 POUProtected = true;
 
                 string content = Properties.Resources.db_template;
-                // The same pattern is used for all four dates, appending a literal 'Z' without
-                // converting to UTC; {{InstanceOfType}} is filled with the instance name, as is
-                // {{InstanceOfName}}.
-                content = content.Replace("{{Created}}", DateTime.Now.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
-                                 .Replace("{{CodeModifiedDate}}", dt.CodeModifiedDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
-                                 .Replace("{{CompileDate}}", dt.CompileDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
-                                 .Replace("{{CreationDate}}", dt.CreationDate.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
+                // The same pattern is used for all four dates, written in UTC with a literal 'Z'.
+                content = content.Replace("{{Created}}", DateTime.UtcNow.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
+                                 .Replace("{{CodeModifiedDate}}", dt.CodeModifiedDate.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
+                                 .Replace("{{CompileDate}}", dt.CompileDate.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
+                                 .Replace("{{CreationDate}}", dt.CreationDate.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
                                  .Replace("{{InstanceOfName}}", dt.InstanceOfName)
                                  .Replace("{{InstanceOfNumber}}", "" + dt.Number)
-                                 .Replace("{{InstanceOfType}}", dt.InstanceOfName)
+                                 .Replace("{{InstanceOfType}}", dt.InstanceOfType)
                                  .Replace("{{Name}}", dt.Name)
                                  .Replace("{{MemoryLayout}}", "" + dt.MemoryLayout)
                                  .Replace("{{Number}}", "" + dt.Number);
