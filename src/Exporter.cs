@@ -45,9 +45,8 @@ namespace V13Exporter
             {
                 try
                 {
-                    // GetTempFileName creates an empty file at the returned path; the archive is
-                    // written to that path plus ".zip", so the empty temp file stays behind.
-                    Zap13Location = Path.GetTempFileName() + ".zip";
+                    // A random name in the temp folder; no file is created before the archive.
+                    Zap13Location = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".zip");
 
                     ZAP13Builder Zap13Builder = new ZAP13Builder(ProjectPath);
                     Zap13Builder.Build(Zap13Location);
@@ -427,7 +426,7 @@ namespace V13Exporter
                                  .Replace("{{CompileDate}}", dt.CompileDate.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
                                  .Replace("{{CreationDate}}", dt.CreationDate.ToUniversalTime().ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss'.'fff'Z'"))
                                  .Replace("{{InstanceOfName}}", dt.InstanceOfName)
-                                 .Replace("{{InstanceOfNumber}}", "" + dt.Number)
+                                 .Replace("{{InstanceOfNumber}}", "" + dt.InstanceOfNumber)
                                  .Replace("{{InstanceOfType}}", dt.InstanceOfType)
                                  .Replace("{{Name}}", dt.Name)
                                  .Replace("{{MemoryLayout}}", "" + dt.MemoryLayout)

@@ -201,6 +201,8 @@ namespace Siemens.Engineering.SW
 
         public string InstanceOfName => Attribute("InstanceOfName");
 
+        public int InstanceOfNumber => (int)Element.Attribute("InstanceOfNumber");
+
         public string InstanceOfType => Attribute("InstanceOfType");
 
         public string MemoryLayout => Attribute("MemoryLayout");

@@ -106,7 +106,7 @@ namespace V13Exporter.Tests
             Assert.DoesNotContain("{{", xml);
             DateTime created = DateTime.Parse(Regex.Match(xml, "<Created>(.*)</Created>").Groups[1].Value, null, DateTimeStyles.AdjustToUniversal);
             Assert.InRange(DateTime.UtcNow - created, TimeSpan.Zero, TimeSpan.FromMinutes(5));
-            foreach (string value in new[] { ">2016-03-02T09:30:00.000Z</CodeModifiedDate>", ">2016-03-03T10:45:00.000Z</CompileDate>", ">2016-03-01T08:00:00.000Z</CreationDate>", ">TON</InstanceOfName>", ">7</InstanceOfNumber>", ">SFB</InstanceOfType>", ">Optimized</MemoryLayout>", ">IEC_Timer_0_DB</Name>", ">7</Number>" })
+            foreach (string value in new[] { ">2016-03-02T09:30:00.000Z</CodeModifiedDate>", ">2016-03-03T10:45:00.000Z</CompileDate>", ">2016-03-01T08:00:00.000Z</CreationDate>", ">TON</InstanceOfName>", ">4</InstanceOfNumber>", ">SFB</InstanceOfType>", ">Optimized</MemoryLayout>", ">IEC_Timer_0_DB</Name>", ">7</Number>" })
                 Assert.Contains(value, xml);
         }
 
